@@ -8,6 +8,25 @@ using System.Windows.Forms;
 using System.Linq;
 
 namespace Syderio.Mail {
+	static class Program {
+		// EMAILTREE_PREVIEW가 있으면 화면만 채워 연다: apply1·apply2는 넣기 창, 그 밖은 메인 창.
+		[STAThread]
+		static void Main() {
+			Application.EnableVisualStyles();
+			string preview = Environment.GetEnvironmentVariable("EMAILTREE_PREVIEW");
+			if (preview == "apply1" || preview == "apply2") {
+				var af = new ApplyForm("192.168.0.46", null, Whois.FullEmail("test1"), "Abcd1234!efgh567",
+					new List<string[]> { new[] { "홍길동", Whois.FullEmail("test2") } });
+				af.PreviewFill(preview == "apply2");
+				Application.Run(af);
+				return;
+			}
+			var f = new EmailForm();
+			if (preview != null) f.PreviewFill();
+			Application.Run(f);
+		}
+	}
+
 	// Email Tree palette + scaling. D = Windows DPI scale (so the window opens at the same fixed ratio
 	// on every PC); K is further shrunk only if the screen is too small to hold that fixed size.
 	// F() picks a font by its size in 96-DPI points.
