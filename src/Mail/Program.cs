@@ -206,7 +206,7 @@ namespace Syderio.Mail {
 			// y is in unscaled units and Row applies S. Five rows at a 60 pitch run from 100 to
 			// 400, the note sits at 402–426, and the close button starts at 436.
 			int y = 100;
-			y = Row("보내는 메일 서버 (SMTP)", "smtp.landelia.com", "smtp.landelia.com", y);
+			y = Row("보내는 메일 서버 (SMTP)", Whois.SmtpHost, Whois.SmtpHost, y);
 			y = Row("포트", "587", "587", y);
 			// A null copy value means the row has no copy button.
 			y = Row("보안 연결", "STARTTLS  (TLS 시작)", null, y);
