@@ -9,9 +9,10 @@ looked up through the DNS servers it has applied), does STARTTLS and AUTH, and r
 
 GET /_state shows the settings as JSON and POST /_reset puts back the first ones (for the tests).
 """
-import html, json, os, re, secrets, smtplib, ssl, subprocess, sys, tempfile, threading, base64
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
+import base64, html, json, os, re, secrets, smtplib, ssl, subprocess, sys, tempfile, threading
+from http.server import ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
+from device import Handler, resolve, smtp_open
 
 IP, ADMIN_ID, PIN = sys.argv[1], sys.argv[2], sys.argv[3]
 CHANGED = (ADMIN_ID, PIN) != ("Administrator", "7654321")
@@ -69,19 +70,6 @@ def check_pin(f, s):
             and out == (PIN + s["challenge"]).encode("utf-8"))
 
 
-def resolve(host, servers):
-    if re.fullmatch(r"\d+\.\d+\.\d+\.\d+", host):
-        return host
-    for d in servers:
-        if d in ("", "0.0.0.0"):
-            continue
-        out = subprocess.run(["dig", "+short", "+time=2", "+tries=1", "@" + d, "A", host], capture_output=True, text=True).stdout
-        found = [l for l in out.split() if re.fullmatch(r"\d+\.\d+\.\d+\.\d+", l)]
-        if found:
-            return found[0]
-    return None
-
-
 def connect_check():
     """The copier's own SMTP connection check; returns the Remote UI's result code."""
     with lock:
@@ -89,20 +77,14 @@ def connect_check():
     addr = resolve(m["SMTP"], dns) if m["SMTP"] else None
     if addr is None:
         return "-34"
+    helo = "canon" + IP.split(".")[-1]
     try:
-        s = smtplib.SMTP(timeout=20)
-        s.connect(addr, int(m["SMTPTXPN"] or 25))
+        s = smtp_open(m["SMTP"], addr, int(m["SMTPTXPN"] or 25), helo, m["SmtpAuthEncryp"] == "1")
+    except ssl.SSLError:
+        return "-35"
     except OSError:
         return "-12"
     try:
-        s._host = m["SMTP"]            # the name the server's certificate must hold
-        s.ehlo("canon" + IP.split(".")[-1])
-        if m["SmtpAuthEncryp"] == "1":
-            try:
-                s.starttls(context=ssl.create_default_context())
-            except ssl.SSLError:
-                return "-35"
-            s.ehlo("canon" + IP.split(".")[-1])
         if m["SmtpAuthUse"] == "1":
             try:
                 s.login(m["SmtpAuthUrName"], pw)
@@ -121,28 +103,9 @@ def book_list(page):
     return "<script>\nvar adrsList = {%s};\n</script>" % rows
 
 
-class RemoteUI(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"
-
-    def log_message(self, fmt, *a):
-        print("%s %s" % (self.address_string(), fmt % a), flush=True)
-
+class RemoteUI(Handler):
     def reply(self, body, cookie=None, ctype="text/html; charset=UTF-8"):
-        b = body.encode("utf-8")
-        self.send_response(200)
-        self.send_header("Content-Type", ctype)
-        self.send_header("Content-Length", str(len(b)))
-        if cookie:
-            self.send_header("Set-Cookie", "sessionid=%s; path=/" % cookie)
-        self.end_headers()
-        self.wfile.write(b)
-
-    def do_GET(self):
-        self.handle_request("GET", {})
-
-    def do_POST(self):
-        n = int(self.headers.get("Content-Length") or 0)
-        self.handle_request("POST", {k: v[0] for k, v in parse_qs(self.rfile.read(n).decode("utf-8"), keep_blank_values=True).items()})
+        Handler.reply(self, body, ctype, cookie and "sessionid=%s; path=/" % cookie)
 
     def handle_request(self, method, f):
         u = urlsplit(self.path)

@@ -9,10 +9,11 @@ up through the DNS servers it holds.
 
 GET /_state shows the settings as JSON and POST /_reset puts back the first ones (for the tests).
 """
-import copy, html, json, re, secrets, smtplib, ssl, subprocess, sys, threading, time
+import html, json, re, secrets, smtplib, sys, threading, time
 from email.message import EmailMessage
-from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import parse_qs, urlsplit
+from http.server import ThreadingHTTPServer
+from urllib.parse import urlsplit
+from device import Handler, resolve, smtp_open
 
 IP, ADMIN_PW = sys.argv[1], sys.argv[2]
 CHANGED = ADMIN_PW not in ("1234567812345678", "12345678")   # the copier whose password was changed
@@ -152,19 +153,6 @@ def xsl():
 
 # ---- the copier's work -------------------------------------------------------------------------
 
-def resolve(host, servers):
-    if re.fullmatch(r"\d+\.\d+\.\d+\.\d+", host):
-        return host
-    for d in servers:
-        if d in ("", "0.0.0.0"):
-            continue
-        out = subprocess.run(["dig", "+short", "+time=2", "+tries=1", "@" + d, "A", host], capture_output=True, text=True).stdout
-        found = [l for l in out.split() if re.fullmatch(r"\d+\.\d+\.\d+\.\d+", l)]
-        if found:
-            return found[0]
-    raise OSError("cannot resolve %s through DNS %s" % (host, servers))
-
-
 def send_report(name):
     """Mails the counter report to the report's addresses through the SMTP settings held now."""
     with lock:
@@ -174,13 +162,11 @@ def send_report(name):
     try:
         if m["Enable"] != "true":
             raise OSError("e-mail sending is off")
-        s = smtplib.SMTP(timeout=int(m["TimeOut"] or 60))
-        s.connect(resolve(m["ServerAddress"], dns), int(m["PortNo"]))
-        s._host = m["ServerAddress"]          # the name the server's certificate must hold
-        s.ehlo("copier" + IP.split(".")[-1])
-        if m["EncryptionSetting"] == "StartTls":
-            s.starttls(context=ssl.create_default_context())
-            s.ehlo("copier" + IP.split(".")[-1])
+        addr = resolve(m["ServerAddress"], dns)
+        if addr is None:
+            raise OSError("cannot resolve %s through DNS %s" % (m["ServerAddress"], dns))
+        s = smtp_open(m["ServerAddress"], addr, int(m["PortNo"]), "copier" + IP.split(".")[-1],
+                      m["EncryptionSetting"] == "StartTls", int(m["TimeOut"] or 60))
         if m["AuthType"] == "SmtpAuthentication":
             s.login(m["User"], m["Password"])
         msg = EmailMessage()
@@ -268,22 +254,7 @@ def apply_report(f):
 ADMIN_FUNCS = {"PSL_AV_DIF_DEV": apply_device, "PSL_AN_ESM_SEN": apply_mail, "PSL_AN_TCP_TCP": apply_tcpip, "PSL_AS_REP_REP": apply_report}
 
 
-class Copier(BaseHTTPRequestHandler):
-    protocol_version = "HTTP/1.1"
-
-    def log_message(self, fmt, *a):
-        print("%s %s" % (self.address_string(), fmt % a), flush=True)
-
-    def reply(self, body, ctype="text/xml; charset=UTF-8", cookie=None, status=200):
-        b = body.encode("utf-8")
-        self.send_response(status)
-        self.send_header("Content-Type", ctype)
-        self.send_header("Content-Length", str(len(b)))
-        if cookie:
-            self.send_header("Set-Cookie", "ID=%s; path=/wcd/" % cookie)
-        self.end_headers()
-        self.wfile.write(b)
-
+class Copier(Handler):
     def session(self):
         m = re.search(r"(?:^|;\s*)ID=([A-Za-z0-9]+)", self.headers.get("Cookie", ""))
         sid = m.group(1) if m and m.group(1) in sessions else None
@@ -297,14 +268,6 @@ class Copier(BaseHTTPRequestHandler):
             seat[0] = None
         return sid, s, new
 
-    def do_GET(self):
-        self.handle_request("GET", {})
-
-    def do_POST(self):
-        n = int(self.headers.get("Content-Length") or 0)
-        f = {k: v[0] for k, v in parse_qs(self.rfile.read(n).decode("utf-8"), keep_blank_values=True).items()}
-        self.handle_request("POST", f)
-
     def handle_request(self, method, f):
         path = urlsplit(self.path).path
         with lock:
@@ -317,7 +280,7 @@ class Copier(BaseHTTPRequestHandler):
                 return self.reply("<html><body>Not Found</body></html>", "text/html", status=404)
             sid, s, new = self.session()
             body, ctype = self.answer(path[5:], method, f, sid, s)
-        self.reply(body, ctype, cookie=new)
+        self.reply(body, ctype, cookie=new and "ID=%s; path=/wcd/" % new)
 
     def answer(self, name, method, f, sid, s):
         admin = s["mode"] == "admin"
