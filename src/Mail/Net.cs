@@ -25,19 +25,18 @@ namespace Syderio.Mail
     // 복사기 찾기 — 이 PC의 랜(/24)마다 80·8000 포트를 짧게 두드려 보고, 답한 곳만 화면을 확인한다.
     internal static class Net
     {
-        // 켜져 있는 랜 카드의 IPv4 주소(루프백 빼고).
-        static IEnumerable<UnicastIPAddressInformation> Mine()
+        // 켜져 있는 랜 카드(루프백 빼고).
+        internal static IEnumerable<NetworkInterface> UpNics()
         {
             return NetworkInterface.GetAllNetworkInterfaces()
-                .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
-                .SelectMany(n => n.GetIPProperties().UnicastAddresses)
-                .Where(u => u.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(u.Address));
+                .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback);
         }
 
-        // pcIps가 null이면 이 PC의 주소들에서 찾는다.
+        // pcIps가 null이면 이 PC의 IPv4 주소들에서 찾는다.
         public static List<CopierInfo> FindCopiers(IEnumerable<string> pcIps)
         {
-            List<string> mine = (pcIps ?? Mine().Select(u => u.Address.ToString())).Distinct().ToList();
+            List<string> mine = (pcIps ?? UpNics().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
+                .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)).Select(a => a.ToString())).Distinct().ToList();
             var hosts = new List<string>();
             foreach (string me in mine)
             {
@@ -86,8 +85,7 @@ namespace Syderio.Mail
             {
                 IPAddress cip;
                 IPAddress.TryParse(copierIp ?? "", out cip);
-                var nics = NetworkInterface.GetAllNetworkInterfaces()
-                    .Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                var nics = Net.UpNics()
                     .OrderBy(n => cip != null && n.GetIPProperties().UnicastAddresses.Any(u => SameNet(u, cip)) ? 0 : 1);
                 foreach (var n in nics)
                     foreach (IPAddress d in n.GetIPProperties().DnsAddresses)
