@@ -18,10 +18,8 @@ namespace Syderio.Mail.Tests
         [Fact]
         public void AccountCheckRefusesBadInput()
         {
-            var f = Ui.OpenMain();
-            try
+            Ui.WithMain(f =>
             {
-                Ui.Shows(f, "대 찾았어요", 30);
                 var pick = Ui.Field<ComboBox>(f, "pick");
                 Ui.Do(() => pick.SelectedIndex = -1);
                 Type(f, "test1", Lan.Pw1);
@@ -42,8 +40,7 @@ namespace Syderio.Mail.Tests
                 Ui.Click(f, "이메일 설정 넣기");
                 Ui.Shows(f, "후이즈 메일 계정이 아니에요", 60);
                 Assert.Equal(1, Ui.Do(() => Application.OpenForms.Count));   // nothing went to the copier
-            }
-            finally { Ui.Do(() => f.Dispose()); }
+            });
         }
 
         // Jobs 5 and 6: the account check sends a test mail that lands in the mailbox, then ApplyForm
@@ -56,7 +53,6 @@ namespace Syderio.Mail.Tests
             int before = Pop3.CountOf(Lan.User1, Lan.Pw1);
             var first = Lan.Part(Lan.Classic, "report");
             var f = Ui.OpenMain();
-            Ui.Shows(f, "대 찾았어요", 30);
             Type(f, "test1", Lan.Pw1);
             Ui.Click(f, "이메일 설정 넣기");
             var a = Ui.Window("복사기에 들어가기", f, 60);

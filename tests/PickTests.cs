@@ -16,10 +16,9 @@ namespace Syderio.Mail.Tests
             var found = Net.FindCopiers(null);
             Assert.Equal(new[] { "신도리코   192.168.77.46", "신도리코   192.168.77.47", "캐논   192.168.77.100", "캐논   192.168.77.101" },
                 found.Select(c => c.Name + "   " + c.Ip).ToArray());
-            var f = Ui.OpenMain();
-            try
+            Ui.WithMain(f =>
             {
-                Ui.Shows(f, "4대 찾았어요", 30);
+                Ui.Shows(f, "4대 찾았어요");
                 var pick = Ui.Field<ComboBox>(f, "pick");
                 Assert.Equal(0, Ui.Do(() => pick.SelectedIndex));
                 Ui.Do(() => f.ShowCopiers(new List<CopierInfo>()));
@@ -27,8 +26,7 @@ namespace Syderio.Mail.Tests
                 Assert.StartsWith("복사기를 못 찾았어요", Ui.Do(() => status.Text));
                 Assert.Equal(EUI.Orange, Ui.Do(() => status.ForeColor));
                 Assert.Equal(new[] { "IP 주소 직접 적기…" }, Ui.Do(() => pick.Items.Cast<string>().ToArray()));
-            }
-            finally { Ui.Do(() => f.Dispose()); }
+            });
         }
 
         // Job 3: "IP 주소 직접 적기…" asks for an address; a good one is added and chosen, a bad one
@@ -36,10 +34,8 @@ namespace Syderio.Mail.Tests
         [Fact]
         public void TypedIpIsAddedAndChosen()
         {
-            var f = Ui.OpenMain();
-            try
+            Ui.WithMain(f =>
             {
-                Ui.Shows(f, "대 찾았어요", 30);
                 var pick = Ui.Field<ComboBox>(f, "pick");
                 Ui.Do(() => pick.SelectedIndex = 2);
                 System.Action manual = () => Ui.Post(() => pick.SelectedIndex = pick.Items.Count - 1);
@@ -53,8 +49,7 @@ namespace Syderio.Mail.Tests
                 manual();
                 Ui.Answer(Ui.Window("복사기의 IP 주소를 적어 주세요", f), " 192.168.77.46 ");
                 Assert.True(Ui.Until(() => pick.Text == "직접 적은 복사기   192.168.77.46"));
-            }
-            finally { Ui.Do(() => f.Dispose()); }
+            });
         }
 
         // Job 4: "넣을 값 보기" shows the values for the typed account and its buttons copy them;
@@ -62,10 +57,8 @@ namespace Syderio.Mail.Tests
         [Fact]
         public void ValuesToEnterByHand()
         {
-            var f = Ui.OpenMain();
-            try
+            Ui.WithMain(f =>
             {
-                Ui.Shows(f, "대 찾았어요", 30);
                 Ui.Click(f, "넣을 값 보기");
                 Ui.Shows(f, "먼저 아이디와 비밀번호를 적어 주세요.");
                 Ui.Do(() => { Ui.Field<TextBox>(f, "email").Text = "test1"; Ui.Field<TextBox>(f, "pw").Text = Lan.Pw1; });
@@ -81,8 +74,7 @@ namespace Syderio.Mail.Tests
                 Assert.Equal("복사됨", Ui.Do(() => copies[3].Text));
                 Ui.Click(v, "닫기");
                 Assert.True(Ui.Until(() => v.IsDisposed || !v.Visible));
-            }
-            finally { Ui.Do(() => f.Dispose()); }
+            });
         }
     }
 }

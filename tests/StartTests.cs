@@ -13,10 +13,8 @@ namespace Syderio.Mail.Tests
         [Fact]
         public void MainWindowOpensWithRailAndSearches()
         {
-            var f = Ui.OpenMain();
-            try
+            Ui.WithMain(f =>
             {
-                Ui.Shows(f, "대 찾았어요", 30);
                 var rail = Ui.Field<BufPanel>(f, "rail");
                 using (var b = Ui.Do(() => { var bmp = new Bitmap(rail.Width, rail.Height); rail.DrawToBitmap(bmp, new Rectangle(Point.Empty, rail.Size)); return bmp; }))
                 {
@@ -26,8 +24,7 @@ namespace Syderio.Mail.Tests
                     Assert.True(orange, "the rail marks no current step");
                 }
                 Assert.Equal("신도리코   " + Lan.Classic, Ui.Do(() => Ui.Field<ComboBox>(f, "pick").Text));
-            }
-            finally { Ui.Do(() => f.Dispose()); }
+            });
         }
 
         // Job 11: closing before the settings went in asks first; "계속 하기" keeps the window.
@@ -35,7 +32,6 @@ namespace Syderio.Mail.Tests
         public void ClosingBeforeSetupAsksFirst()
         {
             var f = Ui.OpenMain();
-            Ui.Shows(f, "대 찾았어요", 30);
             Ui.Post(() => f.Close());
             Ui.Click(Ui.Window("지금 닫으면 등록이 취소돼요", f), "계속 하기");
             Assert.True(Ui.Until(() => Application.OpenForms.Count == 1));

@@ -76,9 +76,20 @@ namespace Syderio.Mail.Tests
             Click(d, "확인");
         }
 
+        // Opens the main window and waits until its own copier search has listed the LAN.
         public static EmailForm OpenMain()
         {
-            return Do(() => { var f = new EmailForm(); f.Show(); return f; });
+            var f = Do(() => { var x = new EmailForm(); x.Show(); return x; });
+            Shows(f, "대 찾았어요", 30);
+            return f;
+        }
+
+        // Runs body on a fresh main window, then disposes the window.
+        public static void WithMain(Action<EmailForm> body)
+        {
+            var f = OpenMain();
+            try { body(f); }
+            finally { Do(() => f.Dispose()); }
         }
 
         // Clicks the button with this caption in form f (posted, since it may open a dialog).
