@@ -30,8 +30,8 @@ namespace Syderio.Mail
             ClientSize = new Size(S(620), S(540));
 
             var head = new Panel { BackColor = EUI.Teal, Location = new Point(0, 0), Size = new Size(ClientSize.Width, S(58)) };
-            head.Paint += (s, e) => TextRenderer.DrawText(e.Graphics, "받는 사람 주소", EUI.F(14f, true),
-                new Rectangle(S(20), 0, head.Width - S(28), head.Height), Color.White, TextFormatFlags.VerticalCenter);
+            head.Paint += (s, e) => { using (var hf = EUI.F(14f, true)) TextRenderer.DrawText(e.Graphics, "받는 사람 주소", hf,
+                new Rectangle(S(20), 0, head.Width - S(28), head.Height), Color.White, TextFormatFlags.VerticalCenter); };
             Controls.Add(head);
 
             Controls.Add(new Label { Text = "복사기에서 스캔을 보낼 때 고를 이메일 주소예요. 이름은 복사기 화면에 보여요.",

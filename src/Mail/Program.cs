@@ -81,7 +81,7 @@ namespace Syderio.Mail {
 			using (Form d = new Form { Text = "Email Tree", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
 					MinimizeBox = false, MaximizeBox = false, BackColor = Paper, ClientSize = new Size(S(480), S(270)) }) {
 				Panel head = new Panel { BackColor = Teal, Location = new Point(0, 0), Size = new Size(d.ClientSize.Width, S(58)) };
-				head.Paint += delegate(object s, PaintEventArgs e) { TextRenderer.DrawText(e.Graphics, title, F(14f, true), new Rectangle(S(20), 0, head.Width - S(28), head.Height), Color.White, TextFormatFlags.VerticalCenter); };
+				head.Paint += delegate(object s, PaintEventArgs e) { using (Font hf = F(14f, true)) TextRenderer.DrawText(e.Graphics, title, hf, new Rectangle(S(20), 0, head.Width - S(28), head.Height), Color.White, TextFormatFlags.VerticalCenter); };
 				d.Controls.Add(head);
 				d.Controls.Add(new Label { Text = text, Font = F(11f, true), ForeColor = Ink, BackColor = Paper, Location = new Point(S(22), S(74)), Size = new Size(S(436), S(110)) });
 				// Keep going (the safe choice — Enter/Esc) and close now. Kept wide enough for its caption.
@@ -102,7 +102,7 @@ namespace Syderio.Mail {
 			using (Form d = new Form { Text = "Email Tree", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
 					MinimizeBox = false, MaximizeBox = false, ControlBox = false, BackColor = Paper, ClientSize = new Size(S(520), S(320)) }) {
 				Panel head = new Panel { BackColor = Teal, Location = new Point(0, 0), Size = new Size(d.ClientSize.Width, S(58)) };
-				head.Paint += delegate(object s, PaintEventArgs e) { TextRenderer.DrawText(e.Graphics, title, F(14f, true), new Rectangle(S(20), 0, head.Width - S(28), head.Height), Color.White, TextFormatFlags.VerticalCenter); };
+				head.Paint += delegate(object s, PaintEventArgs e) { using (Font hf = F(14f, true)) TextRenderer.DrawText(e.Graphics, title, hf, new Rectangle(S(20), 0, head.Width - S(28), head.Height), Color.White, TextFormatFlags.VerticalCenter); };
 				d.Controls.Add(head);
 				d.Controls.Add(new Label { Text = text, Font = F(11f, true), ForeColor = Ink, BackColor = Paper, Location = new Point(S(22), S(74)), Size = new Size(S(476), S(160)) });
 				Button y = Btn(yes, Orange, Color.White, 13f);
@@ -121,7 +121,7 @@ namespace Syderio.Mail {
 			using (Form d = new Form { Text = "Email Tree", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
 					MinimizeBox = false, MaximizeBox = false, BackColor = Paper, ClientSize = new Size(S(480), S(300)) }) {
 				Panel head = new Panel { BackColor = Teal, Location = new Point(0, 0), Size = new Size(d.ClientSize.Width, S(58)) };
-				head.Paint += delegate(object s, PaintEventArgs e) { TextRenderer.DrawText(e.Graphics, title, F(14f, true), new Rectangle(S(20), 0, head.Width - S(28), head.Height), Color.White, TextFormatFlags.VerticalCenter); };
+				head.Paint += delegate(object s, PaintEventArgs e) { using (Font hf = F(14f, true)) TextRenderer.DrawText(e.Graphics, title, hf, new Rectangle(S(20), 0, head.Width - S(28), head.Height), Color.White, TextFormatFlags.VerticalCenter); };
 				d.Controls.Add(head);
 				d.Controls.Add(new Label { Text = text, Font = F(11f, true), ForeColor = Ink, BackColor = Paper, Location = new Point(S(22), S(72)), Size = new Size(S(436), S(76)) });
 				TextBox tb = new TextBox { Font = F(15f, false), BorderStyle = BorderStyle.FixedSingle, BackColor = TealSoft, Location = new Point(S(22), S(152)), Size = new Size(S(436), S(40)) };
@@ -148,7 +148,7 @@ namespace Syderio.Mail {
 			using (Form d = new Form { Text = "Email Tree", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
 					MinimizeBox = false, MaximizeBox = false, BackColor = Paper, ClientSize = new Size(S(480), S(300)) }) {
 				Panel head = new Panel { BackColor = Teal, Location = new Point(0, 0), Size = new Size(d.ClientSize.Width, S(58)) };
-				head.Paint += delegate(object s, PaintEventArgs e) { TextRenderer.DrawText(e.Graphics, title, F(14f, true), new Rectangle(S(20), 0, head.Width - S(28), head.Height), Color.White, TextFormatFlags.VerticalCenter); };
+				head.Paint += delegate(object s, PaintEventArgs e) { using (Font hf = F(14f, true)) TextRenderer.DrawText(e.Graphics, title, hf, new Rectangle(S(20), 0, head.Width - S(28), head.Height), Color.White, TextFormatFlags.VerticalCenter); };
 				d.Controls.Add(head);
 				d.Controls.Add(new Label { Text = text, Font = F(11f, true), ForeColor = Ink, BackColor = Paper, Location = new Point(S(22), S(72)), Size = new Size(S(436), S(76)) });
 				TextBox tb = new TextBox { Font = F(15f, false), BorderStyle = BorderStyle.FixedSingle, BackColor = TealSoft, UseSystemPasswordChar = true, Location = new Point(S(22), S(152)), Size = new Size(S(436), S(40)) };
@@ -174,7 +174,7 @@ namespace Syderio.Mail {
 			using (Form d = new Form { Text = "Email Tree", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent,
 					MinimizeBox = false, MaximizeBox = false, BackColor = Paper, ClientSize = new Size(S(480), S(300)) }) {
 				Panel head = new Panel { BackColor = Teal, Location = new Point(0, 0), Size = new Size(d.ClientSize.Width, S(58)) };
-				head.Paint += delegate(object s, PaintEventArgs e) { TextRenderer.DrawText(e.Graphics, title, F(14f, true), new Rectangle(S(20), 0, head.Width - S(28), head.Height), Color.White, TextFormatFlags.VerticalCenter); };
+				head.Paint += delegate(object s, PaintEventArgs e) { using (Font hf = F(14f, true)) TextRenderer.DrawText(e.Graphics, title, hf, new Rectangle(S(20), 0, head.Width - S(28), head.Height), Color.White, TextFormatFlags.VerticalCenter); };
 				d.Controls.Add(head);
 				d.Controls.Add(new Label { Text = text, Font = F(11f, true), ForeColor = Ink, BackColor = Paper, Location = new Point(S(22), S(74)), Size = new Size(S(436), S(150)) });
 				Button ok = Btn("확인", Orange, Color.White, 13f);
@@ -198,7 +198,7 @@ namespace Syderio.Mail {
 			try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 			ClientSize = new Size(S(600), S(500));
 			Panel head = new Panel { BackColor = EUI.Teal, Location = new Point(0, 0), Size = new Size(ClientSize.Width, S(58)) };
-			head.Paint += delegate(object s, PaintEventArgs e) { TextRenderer.DrawText(e.Graphics, "복사기에 넣을 값", EUI.F(14f, true), new Rectangle(S(20), 0, head.Width - S(28), head.Height), Color.White, TextFormatFlags.VerticalCenter); };
+			head.Paint += delegate(object s, PaintEventArgs e) { using (Font hf = EUI.F(14f, true)) TextRenderer.DrawText(e.Graphics, "복사기에 넣을 값", hf, new Rectangle(S(20), 0, head.Width - S(28), head.Height), Color.White, TextFormatFlags.VerticalCenter); };
 			Controls.Add(head);
 			Controls.Add(new Label { Text = "복사기 관리자 화면의 이메일(SMTP) 설정에 아래 값을 넣어 주세요.",
 				Font = EUI.F(10.5f, true), ForeColor = EUI.Sub, BackColor = EUI.Paper, AutoSize = false,
