@@ -24,7 +24,7 @@ namespace Syderio.Mail {
    try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
    ClientSize = new Size(S(640), S(644));
    var head = new Panel { BackColor = EUI.Teal, Location = new Point(0, 0), Size = new Size(ClientSize.Width, S(58)) };
-   head.Paint += (s, e) => TextRenderer.DrawText(e.Graphics, "복사기에 넣기   " + ip, EUI.F(14f, true), new Rectangle(S(20), 0, head.Width - S(28), head.Height), Color.White, TextFormatFlags.VerticalCenter);
+   head.Paint += (s, e) => { using (var hf = EUI.F(14f, true)) TextRenderer.DrawText(e.Graphics, "복사기에 넣기   " + ip, hf, new Rectangle(S(20), 0, head.Width - S(28), head.Height), Color.White, TextFormatFlags.VerticalCenter); };
    Controls.Add(head);
    Controls.Add(new Label { Text = "이메일 설정", Font = EUI.F(12.5f, true), ForeColor = EUI.Ink, BackColor = EUI.Paper, AutoSize = true, Location = new Point(S(24), S(70)) });
    for (int i = 0; i < steps.Length; i++) {
@@ -180,7 +180,7 @@ namespace Syderio.Mail {
    // so the tag runs from ET100000 to ET999998.
    var tag = "ET" + new Random().Next(100000, 999999);
    var err2 = web.SendTestMail(email, tag);
-   if (err2 != null) { Undo(web); return "복사기에 시험 메일을 시키지 못했어요. (" + err2 + ")\n복사기 설정은 넣기 전으로 되돌렸어요."; }
+   if (err2 != null) { var undo1 = Undo(web); return "복사기에 시험 메일을 시키지 못했어요. (" + err2 + ")\n복사기 설정은 넣기 전으로 되돌렸어요." + (undo1 == null ? "" : "\n(되돌리는 중 문제가 있었어요: " + undo1 + ")"); }
    bool got = false;
    if (baseCount >= 0) // 도착 확인
     for (int w = 1; w <= 20 && !got; w++) {
