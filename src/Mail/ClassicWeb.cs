@@ -403,10 +403,11 @@ namespace Syderio.Mail
                 if (gw != "" && gw != "0.0.0.0") want.Add(gw);
                 want.Add("168.126.63.1"); // KT DNS
             }
-            if (want.Count > cur.Count) want = want.GetRange(0, cur.Count); // 칸이 slot 수만큼이다
+            if (cur.Count > 0 && want.Count > cur.Count) want = want.GetRange(0, cur.Count); // 칸이 slot 수만큼이다
             string manual = (wrong.Count > 0 ? "DNS가 이 네트워크와 달라요! " : "DNS가 비어 있어요! ")
                 + "이 기종은 자동으로 못 바꿔요 → 복사기 화면의 네트워크(TCP/IP) 설정에서 DNS 서버를 "
                 + string.Join(", ", want.ToArray()) + " (으)로 넣어 주세요.";
+            if (cur.Count == 0) { note = manual; Log.W("예전 화면 DNS: DNS 칸이 없어 안 씀"); return null; }
             HashSet<string> fn = FormNames(tx, "PSL_AN_TCP_TCP");
             if (fn == null) { note = manual; Log.W("예전 화면 DNS: 양식 틀을 못 찾아 안 씀"); return null; }
             foreach (string n in fn)
