@@ -255,10 +255,10 @@ namespace Syderio.Mail
                 flush();
                 if (plain.ToString().IndexOf(token, StringComparison.OrdinalIgnoreCase) >= 0) return 1;
             }
-            var from_ = Regex.Match(headers, @"^From:.*(\r?\n[ \t].*)*", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+            var fromLine = Regex.Match(headers, @"^From:.*(\r?\n[ \t].*)*", RegexOptions.IgnoreCase | RegexOptions.Multiline);
             // The sender matches as a case-insensitive substring of the From header; an empty from
             // never matches.
-            return from_.Success && !string.IsNullOrEmpty(from) && from_.Value.IndexOf(from, StringComparison.OrdinalIgnoreCase) >= 0 ? 1 : 0;
+            return fromLine.Success && !string.IsNullOrEmpty(from) && fromLine.Value.IndexOf(from, StringComparison.OrdinalIgnoreCase) >= 0 ? 1 : 0;
         }
 
         // 새로 온 메일(기준 개수 이후, 최대 최근 13통) 중 판정이 1인 것이 있는지.
@@ -271,10 +271,10 @@ namespace Syderio.Mail
                 if (n <= 0) return false;
                 // With baseline 5 and 8 messages this checks 8, 7, 6; if the count has fallen to 4
                 // or below, it checks 4, 3, 2 instead.
-                int from_ = n > baseline ? baseline + 1 : Math.Max(1, n - 2);   // 새 메일이 없으면 맨 끝들만
+                int oldest = n > baseline ? baseline + 1 : Math.Max(1, n - 2);   // 새 메일이 없으면 맨 끝들만
                 // The n - 12 floor caps one pass at 13 messages, newest first: 30 messages over
                 // baseline 2 checks 30 down to 18.
-                for (int i = n; i >= Math.Max(from_, n - 12); i--)
+                for (int i = n; i >= Math.Max(oldest, n - 12); i--)
                 {
                     string t = p.Top(i, 60);
                     // A message whose TOP fails is skipped rather than judged.
