@@ -153,7 +153,7 @@ namespace Syderio.Mail
                 Location = new Point(S(28), S(326)),
             });
             // 입력 상자
-            var box = new RoundBox
+            var emailBox = new RoundBox
             {
                 Location = new Point(S(24), S(268)),
                 Size = new Size(S(208), S(54)),
@@ -169,10 +169,10 @@ namespace Syderio.Mail
             email.BorderStyle = BorderStyle.None;
             email.BackColor = Skin.Ivory;
             email.ForeColor = EUI.Ink;
-            box.Box = email;
-            box.Controls.Add(email);
-            box.Click += (s, e) => email.Focus();
-            var box2 = new RoundBox
+            emailBox.Box = email;
+            emailBox.Controls.Add(email);
+            emailBox.Click += (s, e) => email.Focus();
+            var pwBox = new RoundBox
             {
                 Location = new Point(S(24), S(346)),
                 Size = new Size(S(516), S(54)),
@@ -183,12 +183,12 @@ namespace Syderio.Mail
             pw.BackColor = Skin.Ivory;
             pw.ForeColor = EUI.Ink;
             pw.UseSystemPasswordChar = true;
-            box2.Box = pw;
-            box2.Controls.Add(pw);
-            box2.Click += (s, e) => pw.Focus();
+            pwBox.Box = pw;
+            pwBox.Controls.Add(pw);
+            pwBox.Click += (s, e) => pw.Focus();
             // Keeps text clear of the eye panel, which sits 52 scaled px in from the right edge of
-            // box2.
-            box2.RightPad = S(34); // 눈 단추 자리 비움
+            // pwBox.
+            pwBox.RightPad = S(34); // 눈 단추 자리 비움
             // 눈 아이콘: 가운데 점(•) + 위·아래 호로 된 타원
             var eye = new BufPanel
             {
@@ -234,7 +234,7 @@ namespace Syderio.Mail
                 // Refocusing resets the caret. This puts it back at the end of the password.
                 pw.SelectionStart = pw.Text.Length;
             };
-            box2.Controls.Add(eye);
+            pwBox.Controls.Add(eye);
             // Brings the eye in front of the password box, which shares the same parent.
             eye.BringToFront();
             acctMsg.Font = EUI.F(10.5f, true);
@@ -243,7 +243,7 @@ namespace Syderio.Mail
             acctMsg.Location = new Point(S(28), S(404));
             acctMsg.Size = new Size(S(508), S(92));
             acctMsg.Text = Hint;
-            main.Controls.AddRange(new Control[] { box, box2, acctMsg });
+            main.Controls.AddRange(new Control[] { emailBox, pwBox, acctMsg });
             // SuppressKeyPress stops the Enter key from reaching the single-line box.
             pw.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; Apply(); } };
             email.TextChanged += (s, e) => rail.Invalidate(); // 단계 표시 갱신
@@ -381,8 +381,8 @@ namespace Syderio.Mail
             {
                 if (!Whois.IsWhois(mx))
                     return "후이즈 메일 계정이 아니에요. 이메일트리는 후이즈 계정으로만 돼요.";
-                string pw = Whois.TryLogin(em, pass);
-                if (pw != null) return pw;
+                string loginFail = Whois.TryLogin(em, pass);
+                if (loginFail != null) return loginFail;
             }
             // progress is called on the worker thread. The caller marshals it to the UI thread.
             progress("계정은 맞아요. 시험 메일을 보내 보고 있어요…");
