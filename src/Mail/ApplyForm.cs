@@ -293,7 +293,7 @@ namespace Syderio.Mail {
     Say("복사기에 넣고 있어요. 창을 닫지 말고 기다려 주세요…", true);
     go.Enabled = false; return;
    }
-   for (int i = 0; i < steps.Length; i++) Mark(i, i == 3 ? 2 : i == 4 ? 2 : 2, i == 3 ? "DNS를 넣었어요 (192.168.0.1, 168.126.63.1)." : i == 4 ? "도착 확인" : null);
+   for (int i = 0; i < steps.Length; i++) Mark(i, 2, i == 3 ? "DNS를 넣었어요 (192.168.0.1, 168.126.63.1)." : i == 4 ? "도착 확인" : null);
    mailDone = true; Pct(100);
    Say("✓ 성공하였습니다 — 이제 이 복사기로 스캔→이메일이 돼요!\n이대로 [끝내기] 누르면 끝이에요. (아래는 원하면 더)", true);
    // 추가 저장줄까지 미리 보고 싶을 때
