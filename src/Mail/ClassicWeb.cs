@@ -300,7 +300,7 @@ namespace Syderio.Mail
             string af = Http("POST", "a_user.cgi", F("func", "PSL_AV_CSA_CSA", "AV_DIF_H_AMA", addrUse));
             if (af.Contains("Err_")) { Log.W("예전 화면 본체 등록 주소 확인 안 됨: " + (af.Length > 160 ? af.Substring(0, 160) : af)); return "복사기가 이메일 주소를 받아 주지 않았어요."; }
             HashSet<string> dv = FormNames(x, "PSL_AV_DIF_DEV"); adminAddrUsed = addrUse;
-            string af2 = Send("a_user.cgi", F(
+            string res = Send("a_user.cgi", F(
                 "func", "PSL_AV_DIF_DEV", TokKey(dv, tok), tok,
                 "AV_DIF_T_PLA", Tag(Sect(x, "UserContact"), "Location"),
                 "AV_DIF_T_ADM", Tag(admin, "Name"), "AV_DIF_T_AML", addrUse,
@@ -311,8 +311,8 @@ namespace Syderio.Mail
             Thread.Sleep(1500);
             string y = Http("GET", "a_environment_machine.xml", null);
             if (string.Equals(Tag(y, "DeviceAddress"), email, StringComparison.OrdinalIgnoreCase)) return null;
-            Log.W("예전 화면 본체 등록 저장 안 됨(코드 " + af2 + ")");
-            return "본체 등록이 저장되지 않았어요." + (af2 == "" ? "" : " (" + af2 + ")");
+            Log.W("예전 화면 본체 등록 저장 안 됨(코드 " + res + ")");
+            return "본체 등록이 저장되지 않았어요." + (res == "" ? "" : " (" + res + ")");
         }
 
         // 이메일 보내기 — smtp.whoisworks.com:587 STARTTLS + SMTP 인증, 상태·카운터 통지 켬.
@@ -459,7 +459,7 @@ namespace Syderio.Mail
                 string n = f[i];
                 bool ok = n == "func" || n == "h_token" || fn.Contains(n);
                 if (!ok) foreach (string k in fn)
-                    { string k2 = k; if (n.StartsWith(k2, StringComparison.Ordinal) && n.Length - k2.Length <= 2 && k2.Length >= 10) { ok = true; break; } }
+                    { if (n.StartsWith(k, StringComparison.Ordinal) && n.Length - k.Length <= 2 && k.Length >= 10) { ok = true; break; } }
                 if (ok) { fw.Add(n); fw.Add(f[i + 1]); }
                 else if (n.StartsWith("AN_TCP_T_IPA") || n.StartsWith("AN_TCP_T_DNS")) { note = manual; Log.W("예전 화면 DNS: 양식에 " + n + " 칸이 없어 안 씀"); return null; }
             }
@@ -602,8 +602,8 @@ namespace Syderio.Mail
         public string AddEmail(string name, string addr, out bool existed)
         {
             existed = false;
-            string A = Http("GET", "abbr.xml", null);
-            if (A.IndexOf(">" + addr + "<", StringComparison.OrdinalIgnoreCase) >= 0) { existed = true; return null; }
+            string book = Http("GET", "abbr.xml", null);
+            if (book.IndexOf(">" + addr + "<", StringComparison.OrdinalIgnoreCase) >= 0) { existed = true; return null; }
             Http("POST", "scan.cgi", F("func", "PSL_C_ABR_NEW", "H_NEW", "new", "S_SMO", "Email", "H_AKI", "Public", "H_FAV", "")); // 새 등록 화면을 연다
             string ed = Http("GET", "abbr_edit.xml", null);
             if (!ed.Contains("PSL_C_A_EML_PTR") && !ed.Contains("Email")) { Log.W("예전 화면 주소록 새 등록 화면을 못 엶"); return "이 복사기는 주소록을 밖에서 넣지 못하게 막혀 있어요. 복사기 화면에서 직접 등록해 주세요."; }
@@ -615,8 +615,8 @@ namespace Syderio.Mail
                 useTok ? "H_Kind" : null, "Email", useTok ? "B_Name" : null, "", useTok ? "B_Dest" : null, "",
                 "R_NUM_", "Space", "T_NAM", name, "C_LANG", "", "T_FURI", "", "S_SER", "Abc", "T_ADD", addr,
                 "C_WEL", "on", "R_REF", "Level", "S_LEV", "0"));
-            string B = Http("GET", "abbr.xml", null);
-            if (B.IndexOf(">" + addr + "<", StringComparison.OrdinalIgnoreCase) >= 0) return null;
+            string after = Http("GET", "abbr.xml", null);
+            if (after.IndexOf(">" + addr + "<", StringComparison.OrdinalIgnoreCase) >= 0) return null;
             Log.W("예전 화면 주소록 등록 안 됨(코드 " + res + ")");
             return "복사기가 주소록 등록을 받아 주지 않았어요." + (res == "" ? "" : " (" + res + ")");
         }
