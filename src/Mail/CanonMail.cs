@@ -21,8 +21,8 @@ namespace Syderio.Mail
 
         readonly string ip, b;
         Web w = new Web();
-        public string Host = "smtp.whoisworks.com";
-        public int    Port = 587;
+        public string Host = Whois.SmtpHost;
+        public int    Port = Whois.SmtpPort;
         bool mayHoldSeat;                 // 로그인/폼을 받은 뒤부터 — 그 전 끊김은 종료를 남기지 않습니다
         System.Collections.Generic.Dictionary<string, string> snap;   // 처음 읽은 이메일 설정 — 되돌리기용
         string lastEmail, lastPw;         // 연결 확인과 다시 넣기에 쓰는 마지막 이메일 설정

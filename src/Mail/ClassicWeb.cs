@@ -337,8 +337,8 @@ namespace Syderio.Mail
                 "AN_ESM_C_ESD", "on", "AN_ESM_S_SSE", "true",
                 "AN_ESM_S_SNF", Or(Tag(ms, "StatusNotify"), "true"),
                 "AN_ESM_S_TNF", Or(Tag(ms, "TotalCounterNotify"), "true"),
-                "AN_ESM_T_SMP", "smtp.whoisworks.com", "AN_ESM_S_TSL", "StartTls",
-                "AN_ESM_T_POR", "587",
+                "AN_ESM_T_SMP", Whois.SmtpHost, "AN_ESM_S_TSL", "StartTls",
+                "AN_ESM_T_POR", Whois.SmtpPort.ToString(),
                 "AN_ESM_S_EXD", Or(Tag(vs, "ExpirationDate"), "On"),
                 "AN_ESM_S_CND", Or(Tag(vs, "CN"), "Off"),
                 "AN_ESM_S_KYD", Or(Tag(vs, "KeyDirections"), "Off"),
@@ -363,7 +363,7 @@ namespace Syderio.Mail
             Thread.Sleep(1500);
             string y = Sect(Http("GET", "a_network_send.xml", null), "MailSend");
             // 서버·포트·보안·보내는 주소·인증 방식·사용자가 맞으면 저장된 것으로 본다.
-            bool okServer = Tag(y, "ServerAddress") == "smtp.whoisworks.com" && Tag(y, "PortNo") == "587"
+            bool okServer = Tag(y, "ServerAddress") == Whois.SmtpHost && Tag(y, "PortNo") == Whois.SmtpPort.ToString()
                 && Tag(y, "EncryptionSetting") == "StartTls" && string.Equals(Tag(y, "From"), email, StringComparison.OrdinalIgnoreCase)
                 && Tag(Sect(y, "Authentication"), "Type") == "SmtpAuthentication"
                 && string.Equals(Tag(Sect(y, "SmtpAuthSetting"), "User"), email, StringComparison.OrdinalIgnoreCase);
@@ -548,7 +548,7 @@ namespace Syderio.Mail
             string server = Tag(ms, "ServerAddress"), f = Tag(ms, "From");
             from = f;
             if (server == "" || server == "0.0.0.0") return null; // 서버가 없으면 덮을 설정도 없다
-            if (string.Equals(server, "smtp.whoisworks.com", StringComparison.OrdinalIgnoreCase) && (f == "" || string.Equals(f, email, StringComparison.OrdinalIgnoreCase))) return null; // 이미 우리 서버/주소(재실행)
+            if (string.Equals(server, Whois.SmtpHost, StringComparison.OrdinalIgnoreCase) && (f == "" || string.Equals(f, email, StringComparison.OrdinalIgnoreCase))) return null; // 이미 우리 서버/주소(재실행)
             return "서버 " + server + (f == "" ? "" : " / 보내는 주소 " + f);
         }
 

@@ -207,7 +207,7 @@ namespace Syderio.Mail {
 			// 400, the note sits at 402–426, and the close button starts at 436.
 			int y = 100;
 			y = Row("보내는 메일 서버 (SMTP)", Whois.SmtpHost, Whois.SmtpHost, y);
-			y = Row("포트", "587", "587", y);
+			y = Row("포트", Whois.SmtpPort.ToString(), Whois.SmtpPort.ToString(), y);
 			// A null copy value means the row has no copy button.
 			y = Row("보안 연결", "STARTTLS  (TLS 시작)", null, y);
 			y = Row("인증 아이디 · 보내는 사람 주소", email, email, y);
