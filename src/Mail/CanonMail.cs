@@ -35,7 +35,7 @@ namespace Syderio.Mail
         public bool ConnectTestOnly { get { return true; } }
         public bool SupportsExtras { get { return true; } }
         public bool SupportsCounter { get { return false; } }
-        public string[] FactoryPws { get { return new[] { "Administrator/7654321" }; } }
+        public string[] FactoryPws { get { return new[] { FactoryUser + "/" + FactoryPin }; } }
 
         public CanonMail(string ip) { this.ip = ip; b = "http://" + ip + ":8000"; }
 
