@@ -16,15 +16,15 @@ namespace Syderio.Mail
         const string FactoryUser = "Administrator", FactoryPin = "7654321";
         const string PageUrl = "/rps/cdntwkem.cgi?Flag=Init_Data&PageFlag=c_rnet.tpl&FuncTypeFlag=EmailAdrs_Page";
         const string NetBase = "/NetworkSettings/page/";   // TCP/IP(DNS) 설정 화면 쪽
-        static readonly System.Collections.Generic.Dictionary<string, string> goodCred
-            = new System.Collections.Generic.Dictionary<string, string>();
+        static readonly Dictionary<string, string> goodCred
+            = new Dictionary<string, string>();
 
-        readonly string ip, b;
+        readonly string ip, root;
         Web w = new Web();
         public string Host = Whois.SmtpHost;
         public int    Port = Whois.SmtpPort;
         bool mayHoldSeat;                 // 로그인/폼을 받은 뒤부터 — 그 전 끊김은 종료를 남기지 않습니다
-        System.Collections.Generic.Dictionary<string, string> snap;   // 처음 읽은 이메일 설정 — 되돌리기용
+        Dictionary<string, string> snap;   // 처음 읽은 이메일 설정 — 되돌리기용
         string lastEmail, lastPw;         // 연결 확인과 다시 넣기에 쓰는 마지막 이메일 설정
         string cred;
         bool bookOpen;
@@ -37,7 +37,7 @@ namespace Syderio.Mail
         public bool SupportsCounter { get { return false; } }
         public string[] FactoryPws { get { return new[] { FactoryUser + "/" + FactoryPin }; } }
 
-        public CanonMail(string ip) { this.ip = ip; b = "http://" + ip + ":8000"; }
+        public CanonMail(string ip) { this.ip = ip; root = "http://" + ip + ":8000"; }
 
         static string Ms() => ((long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalMilliseconds).ToString();
 
@@ -47,7 +47,7 @@ namespace Syderio.Mail
         {
             try
             {
-                string p = w.Get(b + "/", 8000);
+                string p = w.Get(root + "/", 8000);
                 // 로그인 페이지는 hidden input "CHALLENGE"로 알아봅니다.
                 return IsLoginPage(p) || p.IndexOf("/rps/", StringComparison.OrdinalIgnoreCase) >= 0
                                       || p.IndexOf("Remote UI", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -70,7 +70,7 @@ namespace Syderio.Mail
             try
             {
                 w = new Web();
-                string page = w.Get(b + "/", 15000);
+                string page = w.Get(root + "/", 15000);
                 string ch = Regex.Match(page, @"name\s*=\s*""CHALLENGE""[^>]*value\s*=\s*""([^""]*)""").Groups[1].Value;
                 string pub = Regex.Match(page, "-----BEGIN PUBLIC KEY-----(.*?)-----END PUBLIC KEY-----", RegexOptions.Singleline).Groups[1].Value;
                 // 복사기가 한창 바쁠 때 로그인 화면을 끝내 주지 않는 일이 있습니다.
@@ -81,7 +81,7 @@ namespace Syderio.Mail
                     // must be found, or the login POST is skipped.
                     Thread.Sleep(3000);
                     w = new Web();
-                    page = w.Get(b + "/", 15000);
+                    page = w.Get(root + "/", 15000);
                     ch = Regex.Match(page, @"name\s*=\s*""CHALLENGE""[^>]*value\s*=\s*""([^""]*)""").Groups[1].Value;
                     pub = Regex.Match(page, "-----BEGIN PUBLIC KEY-----(.*?)-----END PUBLIC KEY-----", RegexOptions.Singleline).Groups[1].Value;
                 }
@@ -107,15 +107,15 @@ namespace Syderio.Mail
                     // This is set before the POST, so that Logout still runs when the reply never
                     // arrives.
                     mayHoldSeat = true;   // 보내는 순간부터 — 답을 못 받아도 복사기가 세션을 잡았을 수 있습니다
-                    string res = w.Post(b + "/login", Web.Form(f), "application/x-www-form-urlencoded; charset=UTF-8", 15000);
+                    string res = w.Post(root + "/login", Web.Form(f), "application/x-www-form-urlencoded; charset=UTF-8", 15000);
                     SindohWeb.Knocked();
                     // Getting the login page back means the device rejected the user or PIN.
                     if (IsLoginPage(res)) { WrongPassword = true; return "복사기 관리자 아이디나 비밀번호가 맞지 않아요."; }
                 }
                 // Login만으로는 화면이 세션을 아직 잘 알지 못해 ABORT가 뜹니다.
                 // 실제 화면과 같은 기본 화면 → 네트워크 순서로 받아 두고 그 자리에서 form을 읽습니다.
-                w.Get(b + "/rps/", 15000);
-                w.Get(b + "/rps/nativetop.cgi?RUIPNxBundle=&CorePGTAG=PGTAG_CONF_ENV_NET&Dummy=" + Ms(), 15000);
+                w.Get(root + "/rps/", 15000);
+                w.Get(root + "/rps/nativetop.cgi?RUIPNxBundle=&CorePGTAG=PGTAG_CONF_ENV_NET&Dummy=" + Ms(), 15000);
                 var read = ReadForm();
                 // One more try after returning to the top pages. A second null is treated as a
                 // lack of rights on this account.
@@ -146,7 +146,7 @@ namespace Syderio.Mail
             // Both logout paths are tried and their failures are ignored.
             if (!mayHoldSeat) return;
             foreach (var path in new[] { "/logout", "/rps/logout.cgi" })
-                try { w.Get(b + path, 8000); } catch { }
+                try { w.Get(root + path, 8000); } catch { }
             mayHoldSeat = false;
             SindohWeb.Knocked();
         }
@@ -154,7 +154,7 @@ namespace Syderio.Mail
         /* -------- 화면 form 읽기(숨은 값 포함 전부) -------- */
         internal Dictionary<string, string> ReadForm()
         {
-            string page = w.Get(b + PageUrl + "&Dummy=" + Ms(), 20000);
+            string page = w.Get(root + PageUrl + "&Dummy=" + Ms(), 20000);
             var m = Regex.Match(page, @"<form[^>]*name\s*=\s*""SUBMIT_FORM""[^>]*>(.*?)</form>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!m.Success) return null;
             var d = new Dictionary<string, string>();
@@ -171,7 +171,7 @@ namespace Syderio.Mail
         }
         internal string GetPage(string pathAndQuery)
         {
-            return w.Get(b + pathAndQuery + (pathAndQuery.Contains("?") ? "&" : "?") + "Dummy=" + Ms(), 20000);
+            return w.Get(root + pathAndQuery + (pathAndQuery.Contains("?") ? "&" : "?") + "Dummy=" + Ms(), 20000);
         }
         static string V(Dictionary<string, string> f, string k) { string v; return f != null && f.TryGetValue(k, out v) ? (v ?? "") : ""; }
 
@@ -189,7 +189,7 @@ namespace Syderio.Mail
             f["CoreNXAction"] = "./cdntwkem.cgi";   // 실제 화면의 실행 경로(body 쪽)
             f["CoreNXPage"] = "c_rnet.tpl";
             f["Dummy"] = Ms();
-            return w.Post(b + "/rps/cdntwkem.cgi", Web.Form(f), "application/x-www-form-urlencoded; charset=UTF-8", timeoutMs);
+            return w.Post(root + "/rps/cdntwkem.cgi", Web.Form(f), "application/x-www-form-urlencoded; charset=UTF-8", timeoutMs);
         }
 
         Dictionary<string, string> Ours(string email, string pw)
@@ -257,9 +257,9 @@ namespace Syderio.Mail
         // 네트워크 → TCP/IP 설정 화면의 form.
         internal Dictionary<string, string> ReadIpForm()
         {
-            try { w.Get(b + NetBase + "?CorePGTAG=28&Flag=Init_Data&PageFlag=c_envnet.tpl&FuncTypeFlag=NetworkMenu_Page&Dummy=" + Ms(), 20000); }
+            try { w.Get(root + NetBase + "?CorePGTAG=28&Flag=Init_Data&PageFlag=c_envnet.tpl&FuncTypeFlag=NetworkMenu_Page&Dummy=" + Ms(), 20000); }
             catch (Exception e) { Log.W("캐논 네트워크 설정 화면 없음: " + e.Message); return null; }
-            var f = FormOf(w.Get(b + NetBase + "?Flag=Init_Data&PageFlag=c_nip.tpl&FuncTypeFlag=Ipv4Setting_Page&Dummy=" + Ms(), 20000));
+            var f = FormOf(w.Get(root + NetBase + "?Flag=Init_Data&PageFlag=c_nip.tpl&FuncTypeFlag=Ipv4Setting_Page&Dummy=" + Ms(), 20000));
             // The IP page must show address, DNS and Token, or it is treated as unread.
             return f != null && f.ContainsKey("IPAdrs") && f.ContainsKey("DNS") && f.ContainsKey("Token") ? f : null;
         }
@@ -267,14 +267,14 @@ namespace Syderio.Mail
         // 화면 손질을 끝낸 뒤 본체 주소로 돌아갑니다.
         internal void BackToRps()
         {
-            try { w.Get(b + "/rps/", 15000); w.Get(b + "/rps/nativetop.cgi?RUIPNxBundle=&CorePGTAG=PGTAG_CONF_ENV_NET&Dummy=" + Ms(), 15000); }
+            try { w.Get(root + "/rps/", 15000); w.Get(root + "/rps/nativetop.cgi?RUIPNxBundle=&CorePGTAG=PGTAG_CONF_ENV_NET&Dummy=" + Ms(), 15000); }
             catch (Exception e) { Log.W("캐논 화면 돌아가기 안 됨: " + e.Message); }
         }
 
         internal string PostPage(string path, Dictionary<string, string> f, int timeoutMs)
-        { return w.Post(b + path, Web.Form(f), "application/x-www-form-urlencoded; charset=UTF-8", timeoutMs); }
+        { return w.Post(root + path, Web.Form(f), "application/x-www-form-urlencoded; charset=UTF-8", timeoutMs); }
         internal void SetReferer(string pathAndQuery)
-        { if (pathAndQuery == null) w.Headers.Remove("Referer"); else w.Headers["Referer"] = b + pathAndQuery; }
+        { if (pathAndQuery == null) w.Headers.Remove("Referer"); else w.Headers["Referer"] = root + pathAndQuery; }
         static bool NoDns(string x) { return string.IsNullOrEmpty(x) || x == "0.0.0.0"; }
 
         /* DNS 보증 */
@@ -307,7 +307,7 @@ namespace Syderio.Mail
             if (net == null) return null;
             // The apply page is opened with the Token of the mail form just read. Null here means
             // that form did not open.
-            return w.Get(b + "/rps/cnwupdt.cgi?PageFlag=c_nwupdt.tpl&Flag=Init_Data&FuncTypeFlag=Init_Request&Token=" + V(net, "Token") + "&Dummy=" + Ms(), 20000);
+            return w.Get(root + "/rps/cnwupdt.cgi?PageFlag=c_nwupdt.tpl&Flag=Init_Data&FuncTypeFlag=Init_Request&Token=" + V(net, "Token") + "&Dummy=" + Ms(), 20000);
         }
 
         // 적용 중에는 다시 누르지 않고 기다려 봅니다.
@@ -326,7 +326,7 @@ namespace Syderio.Mail
                     var cf = FormOf(page);
                     if (cf == null || !cf.ContainsKey("Token")) return "설정 적용 화면을 읽지 못했어요. 복사기를 한 번 껐다 켜 주세요";
                     cf["CorePGTAG"] = "25"; cf["Flag"] = "Exec_Data"; cf["FuncTypeFlag"] = "Exec_Request"; cf["Notify"] = "1"; cf["Dummy"] = Ms();
-                    try { w.Post(b + "/rps/cnwupdt.cgi", Web.Form(cf), "application/x-www-form-urlencoded; charset=UTF-8", 60000); }   // 적용하느라 응답을 못 받는 일 — 뒤의 화면으로 판정합니다
+                    try { w.Post(root + "/rps/cnwupdt.cgi", Web.Form(cf), "application/x-www-form-urlencoded; charset=UTF-8", 60000); }   // 적용하느라 응답을 못 받는 일 — 뒤의 화면으로 판정합니다
                     catch (Exception e) { Log.W("캐논 설정 적용 요청 중 끊김(적용하느라 그럴 수 있음): " + e.Message); }
                 }
                 int lost = 0;
@@ -461,7 +461,7 @@ namespace Syderio.Mail
         string BookPost(string path, Dictionary<string, string> f)
         {
             f["Dummy"] = Ms();
-            return w.Post(b + path, Web.Form(f), "application/x-www-form-urlencoded; charset=UTF-8", 20000);
+            return w.Post(root + path, Web.Form(f), "application/x-www-form-urlencoded; charset=UTF-8", 20000);
         }
 
         // 주소록 한 쪽(18칸) 읽기 — albody.cgi가 돌려준 adrsList 배열에서 번호·종류·이름·주소를 꺼냅니다.
@@ -470,8 +470,8 @@ namespace Syderio.Mail
             // The address book frame is opened once per instance, before the first page is read.
             if (!bookOpen)
             {
-                w.Get(b + "/address", 15000);
-                w.Get(b + "/rps/asublist.cgi?CorePGTAG=24&AMOD=0", 15000);
+                w.Get(root + "/address", 15000);
+                w.Get(root + "/rps/asublist.cgi?CorePGTAG=24&AMOD=0", 15000);
                 BookPost("/rps/alframe.cgi", new Dictionary<string, string> { { "AID", "11" }, { "FILTER_ID", "0" } });   // 이메일 받는 사람(AID 11) 주소록을 먼저 엽니다
                 bookOpen = true;
             }
@@ -553,7 +553,7 @@ namespace Syderio.Mail
             return host;
         }
 
-        public void Ping() { try { w.Get(b + "/rps/", 8000); } catch { } }
+        public void Ping() { try { w.Get(root + "/rps/", 8000); } catch { } }
 
         public bool Alive() { try { return ReadForm() != null; } catch { return false; } }
         public string Relogin() { return Login(UsedPw); }
