@@ -19,7 +19,7 @@ namespace Syderio.Mail.Tests
             Assert.True(a.Finish);
         }
 
-        // Job 7: RSA login, SMTP settings, DNS and applying the network settings, the copier's own
+        // Canon: RSA login, SMTP settings, DNS and applying the network settings, the copier's own
         // connection check, success.
         [Fact]
         public void CanonCopierGetsTheMailSettings()
@@ -38,7 +38,7 @@ namespace Syderio.Mail.Tests
             Finish(a);
         }
 
-        // Job 8: where the factory password fails, the program asks (Canon: id, then password);
+        // Where the factory password fails, the program asks (Canon: id, then password);
         // a wrong one asks again, a right one finishes the setup.
         [Fact]
         public void AdminPasswordIsAskedWhereTheFactoryOneFails()
@@ -62,7 +62,7 @@ namespace Syderio.Mail.Tests
             Finish(a);
         }
 
-        // Job 9: AddrForm edits the list (rows, 30 at most, bad and duplicate addresses, an empty
+        // AddrForm edits the list (rows, 30 at most, bad and duplicate addresses, an empty
         // name becomes the local part), AddrStore keeps it, and "체크한 것 넣기" puts it into the
         // Canon's one-touch book, counting the ones already there.
         [Fact]
@@ -105,7 +105,7 @@ namespace Syderio.Mail.Tests
             Finish(a);
         }
 
-        // Job 10 (and the classic address book): the classic copier mails its counter daily to the
+        // Counter mail (and the classic address book): the classic copier mails its counter daily to the
         // given address after checking it and the ASCII company name, and sends one at once.
         [Fact]
         public void ClassicCounterMail()

@@ -13,7 +13,7 @@ namespace Syderio.Mail.Tests
             Ui.Do(() => { Ui.Field<TextBox>(f, "email").Text = id; Ui.Field<TextBox>(f, "pw").Text = pw; });
         }
 
-        // Job 5, its errors: no copier, empty id, empty password, a wrong password (the box is
+        // The account check's errors: no copier, empty id, empty password, a wrong password (the box is
         // cleared) and a domain whose mail is not whoisworks.
         [Fact]
         public void AccountCheckRefusesBadInput()
@@ -43,7 +43,7 @@ namespace Syderio.Mail.Tests
             });
         }
 
-        // Jobs 5 and 6: the account check sends a test mail that lands in the mailbox, then ApplyForm
+        // The account check sends a test mail that lands in the mailbox, then ApplyForm
         // sets the classic copier, finds its counter mail, restores the counter and reports success;
         // "끝내기" then closes both windows without asking.
         [Fact]

@@ -8,7 +8,7 @@ namespace Syderio.Mail.Tests
 {
     public class PickTests
     {
-        // Job 2: the search lists every copier of the LAN as "name   ip", in address order; none
+        // The search lists every copier of the LAN as "name   ip", in address order; none
         // found gives the orange message.
         [Fact]
         public void FindCopiersListsTheLan()
@@ -29,7 +29,7 @@ namespace Syderio.Mail.Tests
             });
         }
 
-        // Job 3: "IP 주소 직접 적기…" asks for an address; a good one is added and chosen, a bad one
+        // "IP 주소 직접 적기…" asks for an address; a good one is added and chosen, a bad one
         // gives a message, and cancel restores the earlier choice.
         [Fact]
         public void TypedIpIsAddedAndChosen()
@@ -52,7 +52,7 @@ namespace Syderio.Mail.Tests
             });
         }
 
-        // Job 4: "넣을 값 보기" shows the values for the typed account and its buttons copy them;
+        // "넣을 값 보기" shows the values for the typed account and its buttons copy them;
         // with no id or password it says so instead.
         [Fact]
         public void ValuesToEnterByHand()

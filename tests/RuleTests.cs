@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Syderio.Mail.Tests
 {
-    // The rules the jobs rest on, against the copier stand-ins.
+    // The rules the copier setups rest on, against the copier stand-ins.
     public class RuleTests
     {
         static readonly JavaScriptSerializer Json = new JavaScriptSerializer();

@@ -9,7 +9,7 @@ namespace Syderio.Mail.Tests
 {
     public class StartTests
     {
-        // Job 1: the main window opens with its rail (the current step marked) and searches by itself.
+        // The main window opens with its rail (the current step marked) and searches by itself.
         [Fact]
         public void MainWindowOpensWithRailAndSearches()
         {
@@ -27,7 +27,7 @@ namespace Syderio.Mail.Tests
             });
         }
 
-        // Job 11: closing before the settings went in asks first; "계속 하기" keeps the window.
+        // Closing before the settings went in asks first; "계속 하기" keeps the window.
         [Fact]
         public void ClosingBeforeSetupAsksFirst()
         {
@@ -41,7 +41,7 @@ namespace Syderio.Mail.Tests
             Assert.True(Ui.Until(() => f.IsDisposed));
         }
 
-        // Job 12: with EMAILTREE_PREVIEW the screens open filled by PreviewFill and search nothing.
+        // With EMAILTREE_PREVIEW the screens open filled by PreviewFill and search nothing.
         [Fact]
         public void PreviewFillsTheScreens()
         {
@@ -67,7 +67,7 @@ namespace Syderio.Mail.Tests
             }
         }
 
-        // Job 13: each step appends its timestamped line to log.txt in the application-data folder.
+        // Each step appends its timestamped line to log.txt in the application-data folder.
         [Fact]
         public void StepsAreLogged()
         {
