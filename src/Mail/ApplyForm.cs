@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.Drawing; using System.IO; using System.Linq; using System.Reflection; using System.Text; using System.Threading; using System.Windows.Forms;
+using System; using System.Collections.Generic; using System.Drawing; using System.Linq; using System.Text; using System.Threading; using System.Windows.Forms;
 namespace Syderio.Mail {
  internal class ApplyForm : Form {
   readonly string ip, email, mailPw; string adminPw; List<string[]> addrs;

@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Net;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace Syderio.Mail
 {
