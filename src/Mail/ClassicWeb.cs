@@ -656,12 +656,12 @@ namespace Syderio.Mail
                     string rec0 = Http("GET", "a_network_send.xml", null);
                     HashSet<string> fnE = FormNames(rec0, "PSL_AN_ESM_SEN");
                     bool ssl = Tag(ms, "EncryptionSetting") == "UserSslTsl";
-                    Func<bool, bool, string, string> body = delegate (bool a, bool b, string user)
+                    Func<bool, bool, string, string> body = delegate (bool auth, bool clearPw, string user)
                     {
                         string r1 = Http("GET", "a_network_send.xml", null);
                         return F(
                         "func", "PSL_AN_ESM_SEN", TokKey(fnE, Tag(r1, "Token")), Tag(r1, "Token"),
-                        "AN_ESM_H_PEX", b ? "true" : "false",
+                        "AN_ESM_H_PEX", clearPw ? "true" : "false",
                         Tag(ms, "Enable") == "false" ? null : "AN_ESM_C_ESD", "on",
                         "AN_ESM_S_SSE", Or(Tag(ms, "ScanSending"), "true"),
                         "AN_ESM_S_SNF", Or(Tag(ms, "StatusNotify"), "true"),
@@ -679,11 +679,11 @@ namespace Syderio.Mail
                         fnE != null && fnE.Contains("AN_ESM_T_ADA") ? "AN_ESM_T_ADA" : null, Tag(Sect(snapDev ?? "", "Admin"), "Address"),
                         "AN_ESM_T_MAI", Tag(ms, "From"),
                         "AN_ESM_S_PBS", "false", "AN_ESM_T_POP", Or(Tag(ms, "PopBeforeSmtpSetting"), "5"),
-                        a ? "AN_ESM_C_SAU" : null, "on",
-                        a ? "AN_ESM_S_AM1" : null, Or(Tag(au, "Kerberos"), "On"), a ? "AN_ESM_S_AM2" : null, Or(Tag(au, "Ntlm_v1"), "On"),
-                        a ? "AN_ESM_S_AM3" : null, Or(Tag(au, "Digest_Md5"), "On"), a ? "AN_ESM_S_AM4" : null, Or(Tag(au, "Cram_Md5"), "On"),
-                        a ? "AN_ESM_S_AM5" : null, Or(Tag(au, "Login"), "On"), a ? "AN_ESM_S_AM6" : null, Or(Tag(au, "Plain"), "On"),
-                        "AN_ESM_T_USE", user, b ? "AN_ESM_P_PAS" : null, "", "AN_ESM_T_REA", Tag(Sect(ms, "SmtpAuthSetting"), "Realm")); };
+                        auth ? "AN_ESM_C_SAU" : null, "on",
+                        auth ? "AN_ESM_S_AM1" : null, Or(Tag(au, "Kerberos"), "On"), auth ? "AN_ESM_S_AM2" : null, Or(Tag(au, "Ntlm_v1"), "On"),
+                        auth ? "AN_ESM_S_AM3" : null, Or(Tag(au, "Digest_Md5"), "On"), auth ? "AN_ESM_S_AM4" : null, Or(Tag(au, "Cram_Md5"), "On"),
+                        auth ? "AN_ESM_S_AM5" : null, Or(Tag(au, "Login"), "On"), auth ? "AN_ESM_S_AM6" : null, Or(Tag(au, "Plain"), "On"),
+                        "AN_ESM_T_USE", user, clearPw ? "AN_ESM_P_PAS" : null, "", "AN_ESM_T_REA", Tag(Sect(ms, "SmtpAuthSetting"), "Realm")); };
                     string smtpUser = Tag(Sect(ms, "SmtpAuthSetting"), "User");
                     if (!pexist) { Send("a_user.cgi", body(true, true, smtpUser)); Thread.Sleep(1200); } // 원래 비밀번호가 없었으면 먼저 비밀번호를 비운다
                     Send("a_user.cgi", body(sau, false, smtpUser)); // 원래 인증 방식으로 돌린다 — 비밀번호는 손대지 않음
